@@ -10,42 +10,23 @@ namespace SheetBatch.Core
     /// Written to the session file; fields are lower-case because they are the JSON names clients
     /// read.
     /// </summary>
-    public sealed class AssistantDescriptor
+    public sealed partial class AssistantDescriptor
     {
-        public string mode = "assistant";
-        public int pid;
-        public string pipeName;
-        public string sessionId;
-        public string version;
-        public string startedAtUtc;
+        [DataMember] public string mode = "assistant";
     }
-    public sealed class AssistantRequest
+    public sealed partial class AssistantRequest
     {
-        public int protocol;
-        public string id;
-        public string sessionId;
-        public string command;
         /// <summary>
         /// Defaults to an empty dictionary so a request with no payload still has one, unless the
         /// JSON sets it to null.
         /// </summary>
         public Dictionary<string, object> payload = new Dictionary<string, object>();
     }
-    public sealed class AssistantResult
+    public sealed partial class AssistantResult
     {
         public bool ok;
         public object value;
         public string warning;
-    }
-    public sealed class AssistantResponse
-    {
-        /// <summary>
-        /// Replies always state protocol 1, matching the only version accepted in requests.
-        /// </summary>
-        public int protocol = 1;
-        public string id;
-        public AssistantResult result;
-        public string error;
     }
 
     [DataContract]

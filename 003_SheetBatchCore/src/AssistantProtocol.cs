@@ -7,7 +7,7 @@ using System.Runtime.Serialization.Json;
 namespace SheetBatch.Core
 {
     [DataContract]
-    public sealed class AssistantRequest
+    public sealed partial class AssistantRequest
     {
         [DataMember] public int protocol { get; set; }
         [DataMember] public string id { get; set; } = "";
@@ -39,7 +39,7 @@ namespace SheetBatch.Core
     }
 
     [DataContract]
-    public sealed class AssistantResponse
+    public sealed partial class AssistantResponse
     {
         [DataMember] public int protocol { get; set; } = 1;
         [DataMember] public string id { get; set; } = "";
@@ -51,7 +51,7 @@ namespace SheetBatch.Core
     }
 
     [DataContract]
-    public sealed class AssistantResult
+    public sealed partial class AssistantResult
     {
         [DataMember] public string documentKey { get; set; } = "";
         [DataMember] public long revision { get; set; }
@@ -94,7 +94,7 @@ namespace SheetBatch.Core
     }
 
     [DataContract]
-    public sealed class AssistantDescriptor
+    public sealed partial class AssistantDescriptor
     {
         [DataMember] public int protocol { get; set; } = 1;
         [DataMember] public int pid { get; set; }
