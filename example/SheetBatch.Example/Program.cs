@@ -1,0 +1,1 @@
+namespace SheetBatch.Example { static class Program { static void Main() { } } }
