@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SheetBatch.Core;
+
+namespace SheetBatch.UI;
+
+/// <summary>
+/// What the studio window supplies to the controller (and the example in its place): the page's
+/// script channel, the UI thread, and the dialogs.
+/// </summary>
+public interface IStudioShell
+{
+    void ExecuteScript(string script);
+    /// <summary>Runs the action later on the UI thread (Revit's API context).</summary>
+    void Post(Action action);
+    /// <summary>Lets queued page messages, such as cancel_export, in while an export runs.</summary>
+    void DoEvents();
+    string? PickOpenFile(string title);
+    string? PickSaveFile(string title, string fileName);
+    string? PickFolder(string current);
+    void OpenFolder(string path);
+    bool Ask(string title, string text);
+}
+
+/// <summary>
+/// Answers the studio page's commands over an IExportHost. Holds no WPF types, so it runs under
+/// Mono; every command ends with a fresh StudioStateDto, and an error becomes a toast.
+/// </summary>
+public sealed class StudioController : IDisposable
+{
+    private readonly IExportHost host;
+    private readonly Func<DateTime> clock;
+    private List<ExportItem> items;
+    private ExportProfile profile = new();
+    private List<ExportJob> jobs = new();
+    private List<ExportResult> results = new();
+    private int step, progressCurrent, progressTotal;
+    private bool busy, cancelRequested, canOpenFolder, prewarmed;
+    private string planSummary = "", statusText = "", prewarmStatus = "", parameter = "—", prewarmKey = "";
+    private DateTime combinationSince;
+
+    public StudioController(IExportHost host, Func<DateTime>? clock = null)
+    {
+        this.host = host;
+        this.clock = clock ?? (() => DateTime.UtcNow);
+        items = host.ReadItems().ToList();
+        profile.Model = host.ModelName;
+        profile.ModelKey = host.ModelKey;
+        Replan();
+    }
+
+    public IStudioShell? Shell { get; set; }
+    public IReadOnlyList<ExportItem> Items => items;
+    public ExportProfile Profile => profile;
+    public IReadOnlyList<ExportResult> Results => results;
+    /// <summary>Raised by the page's toggle_classic_wpf.</summary>
+    public event Action? ClassicViewRequested;
+
+    public string StateJson() => ZalvovioStudioHtml.SerializeJson(State());
+
+    /// <summary>One JSON message from the page.</summary>
+    public void Handle(string raw)
+    {
+        var message = ZalvovioStudioHtml.DeserializeMessage(raw);
+        if (message == null) return;
+        if (message.cmd == "cancel_export") { cancelRequested = busy; return; }
+        // Page messages that arrive while an export pumps the UI thread wait for its end.
+        if (busy) return;
+        string? toast;
+        try { toast = Dispatch(message); }
+        catch (Exception ex) { toast = "⚠️ " + ex.Message; }
+        Send(toast);
+    }
+
+    private string? Dispatch(StudioWebMessage message)
+    {
+        switch (message.cmd)
+        {
+            case "set_step":
+                step = message.step;
+                return null;
+            case "refresh_items":
+                Refresh();
+                return "🔄 Proje yenilendi: " + items.Count + " pafta / görünüş.";
+            case "sync_profile":
+                SyncProfile(message.profile);
+                return null;
+            case "select_parameter":
+                SelectParameter(message.parameter);
+                return null;
+            case "save_set":
+                var ids = new HashSet<long>(message.selectedIds ?? new List<long>());
+                host.SaveSet(message.name ?? "", items.Where(i => ids.Contains(i.Id)).ToList());
+                Refresh();
+                return "📋 \"" + message.name + "\" pafta seti kaydedildi.";
+            case "run_export":
+                return RunExport(message.profile);
+            case "save_profile":
+                var savePath = Shell?.PickSaveFile("Profili Kaydet", "Press Profili.json");
+                if (savePath == null) return null;
+                profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
+                ProfileStore.Save(savePath, profile);
+                return "💾 Profil kaydedildi: " + savePath;
+            case "load_profile":
+                var openPath = Shell?.PickOpenFile("Profil Aç");
+                if (openPath == null) return null;
+                SyncProfile(ProfileStore.Load(openPath));
+                return "📂 Profil yüklendi: " + Path.GetFileName(openPath);
+            case "browse_folder":
+                var folder = Shell?.PickFolder(profile.OutputFolder);
+                if (folder != null) profile.OutputFolder = folder;
+                return null;
+            case "open_folder":
+                if (string.IsNullOrWhiteSpace(profile.OutputFolder) || !Directory.Exists(profile.OutputFolder))
+                    return "📁 Çıktı klasörü bulunamadı. Önce bir klasör seçin.";
+                Shell?.OpenFolder(profile.OutputFolder);
+                return null;
+            case "toggle_classic_wpf":
+                ClassicViewRequested?.Invoke();
+                return null;
+            default:
+                return "Bilinmeyen komut: " + message.cmd;
+        }
+    }
+
+    /// <summary>Takes the page's profile and selection, and plans again.</summary>
+    public void SyncProfile(ExportProfile? page)
+    {
+        if (page != null)
+        {
+            page.Model = host.ModelName;
+            page.ModelKey = host.ModelKey;
+            profile = page;
+            var ids = new HashSet<long>(page.SelectedIds ?? new List<long>());
+            foreach (var item in items) item.Selected = ids.Contains(item.Id);
+        }
+        Replan();
+    }
+
+    /// <summary>File-name previews, the planned jobs and the smart prewarm's combination.</summary>
+    private void Replan()
+    {
+        try
+        {
+            foreach (var token in Naming.ExtractCustomTokens(profile.Template).Distinct(StringComparer.OrdinalIgnoreCase))
+                host.EnsureParametersLoaded(items, token);
+            foreach (var item in items)
+            {
+                try { item.FileName = Naming.Render(item, profile); }
+                catch (ArgumentException) { item.FileName = ""; }
+            }
+            jobs = ExportPlanner.Build(items, profile);
+            planSummary = jobs.Count + " iş • " + items.Count(i => i.Selected) + " pafta / görünüş • " + string.Join(", ", profile.Formats.Distinct());
+        }
+        catch (Exception ex)
+        {
+            jobs = new List<ExportJob>();
+            planSummary = "⚠️ " + ex.Message;
+        }
+        var key = profile.SmartPrewarm && profile.Formats.Contains("PDF")
+            ? string.Join(";", items.Where(i => i.Selected && i.Kind == "Sheet").Select(i => ExportPlanner.ComputePrewarmKey(i, profile)))
+            : "";
+        if (key == prewarmKey) return;
+        host.ClearPrewarmCache();
+        prewarmKey = key;
+        prewarmed = false;
+        prewarmStatus = "";
+        combinationSince = clock();
+    }
+
+    /// <summary>
+    /// Called on the UI thread when it is idle: once the selection and profile have stayed the same
+    /// for 5 seconds, the selected sheets are pre-rendered to PDF.
+    /// </summary>
+    public void OnIdle()
+    {
+        if (busy || prewarmed || prewarmKey.Length == 0 || clock() - combinationSince < TimeSpan.FromSeconds(5)) return;
+        prewarmed = true;
+        var sheets = items.Where(i => i.Selected && i.Kind == "Sheet").ToList();
+        int ready = sheets.Count(i => host.TryPrewarmSheetPdf(i, profile));
+        prewarmStatus = "⚡ Akıllı ön-hazırlık: " + ready + " / " + sheets.Count + " pafta PDF olarak hazır.";
+        Send(null);
+    }
+
+    private void Refresh()
+    {
+        var selected = new HashSet<string>(items.Where(i => i.Selected).Select(i => i.SelectionIdentity));
+        items = host.ReadItems().ToList();
+        foreach (var item in items) item.Selected = selected.Contains(item.SelectionIdentity);
+        profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
+        if (parameter != "—") SelectParameter(parameter);
+        Replan();
+    }
+
+    private void SelectParameter(string? name)
+    {
+        parameter = string.IsNullOrWhiteSpace(name) ? "—" : name!;
+        if (parameter != "—") host.EnsureParametersLoaded(items, parameter);
+        foreach (var item in items)
+            item.ParameterValue = parameter != "—" && item.Parameters.TryGetValue(parameter, out var value) ? value : "";
+    }
+
+    /// <summary>
+    /// Exports the plan job by job into the output folder and each job's subfolder; a failed job is
+    /// recorded and the rest go on, and cancel_export stops before the next job.
+    /// </summary>
+    public string RunExport(ExportProfile? page)
+    {
+        SyncProfile(page);
+        if (string.IsNullOrWhiteSpace(profile.OutputFolder)) return "📁 Dışa aktarmadan önce bir çıktı klasörü seçin.";
+        var plan = ExportPlanner.Build(items, profile);
+        busy = true;
+        cancelRequested = false;
+        results = new List<ExportResult>();
+        try
+        {
+            for (int i = 0; i < plan.Count && !cancelRequested; i++)
+            {
+                var job = plan[i];
+                int index = i;
+                Progress(i, plan.Count, "🖨️ [" + (i + 1) + "/" + plan.Count + "] " + job.Format + " • " + job.Name);
+                try
+                {
+                    var folder = Path.Combine(profile.OutputFolder, Naming.RenderSubfolder(job, profile));
+                    Directory.CreateDirectory(folder);
+                    results.Add(host.Export(job, profile, folder, (current, total, text) => { Progress(index, plan.Count, text); Shell?.DoEvents(); }));
+                }
+                catch (Exception ex)
+                {
+                    results.Add(new ExportResult(job.Source, job.Format, job.Name, false, ex.Message, new string[0], 0));
+                }
+                Shell?.DoEvents();
+            }
+        }
+        finally { busy = false; }
+        int done = results.Count(r => r.Success), failed = results.Count - done;
+        var firstFailure = results.FirstOrDefault(r => !r.Success);
+        statusText = cancelRequested
+            ? "⏹ Dışa aktarma durduruldu: " + done + " / " + plan.Count + " iş tamamlandı."
+            : failed > 0
+                ? "⚠️ " + done + " / " + plan.Count + " iş tamamlandı, " + failed + " iş başarısız (" + firstFailure!.Name + ": " + firstFailure.Detail + ")."
+                : "✓ " + done + " iş tamamlandı → " + profile.OutputFolder;
+        canOpenFolder = done > 0;
+        prewarmStatus = "";
+        progressCurrent = progressTotal = 0;
+        return statusText;
+    }
+
+    private void Progress(int current, int total, string text)
+    {
+        progressCurrent = current;
+        progressTotal = total;
+        statusText = text;
+        Shell?.ExecuteScript("window.onZalvovioProgress(" + current + ", " + total + ", " + ZalvovioStudioHtml.SerializeJson(text) + ");");
+    }
+
+    /// <summary>Redraws the page with the current state, and a toast when there is one.</summary>
+    private void Send(string? toast)
+    {
+        Shell?.ExecuteScript("window.onZalvovioState(" + StateJson() + ", " + ZalvovioStudioHtml.SerializeJson(toast) + ");");
+    }
+
+    public StudioStateDto State() => new()
+    {
+        step = step,
+        modelName = host.ModelName,
+        revitVersion = host.RevitVersion,
+        isPreview = host.IsPreview,
+        canOpenFolder = canOpenFolder,
+        engineStatus = GhostscriptEngine.GetStatusText(),
+        busy = busy,
+        progressCurrent = progressCurrent,
+        progressTotal = progressTotal,
+        items = items.Select(i => new StudioItemDto
+        {
+            id = i.Id, kind = i.Kind, number = i.Number, name = i.Name, revision = i.Revision, viewType = i.ViewType,
+            discipline = i.Discipline, size = i.Size, isOpen = i.IsOpen, isLinked = i.IsLinked, hasWarnings = i.HasWarnings,
+            warningSummary = i.WarningSummary, parameterValue = i.ParameterValue, selected = i.Selected, fileName = i.FileName,
+            sets = i.Sets.ToList()
+        }).ToList(),
+        jobs = jobs.Select(j => new StudioJobDto { format = j.Format, subfolder = Naming.RenderSubfolder(j, profile), source = j.Source, description = j.Description, name = j.Name }).ToList(),
+        planSummary = planSummary,
+        statusText = statusText,
+        prewarmStatus = prewarmStatus,
+        availableParameters = host.AvailableParameters.ToList(),
+        dwgSetups = host.DwgSetups.ToList(),
+        dgnSetups = host.DgnSetups.ToList(),
+        allFormats = ExportPlanner.Formats.ToList(),
+        profile = profile
+    };
+
+    public void Dispose()
+    {
+    }
+}
