@@ -95,16 +95,23 @@ namespace SheetBatch.Core
     {
         public static void Save(string path, ExportProfile profile)
         {
+            System.IO.File.WriteAllText(path, ToJson(profile), Encoding.UTF8);
+        }
+
+        public static string ToJson(ExportProfile profile)
+        {
             using (var ms = new System.IO.MemoryStream())
             {
                 new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(ExportProfile)).WriteObject(ms, profile);
-                System.IO.File.WriteAllText(path, Encoding.UTF8.GetString(ms.ToArray()), Encoding.UTF8);
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
 
-        public static ExportProfile Load(string path)
+        public static ExportProfile Load(string path) => Parse(System.IO.File.ReadAllText(path, Encoding.UTF8));
+
+        /// <summary>A profile's JSON, from a file or the cloud, under the same checks.</summary>
+        public static ExportProfile Parse(string json)
         {
-            var json = System.IO.File.ReadAllText(path, Encoding.UTF8);
             // Checks the raw text because an explicit null would otherwise only surface as a null
             // list after reading. Both spacings are tested since hand-edited files may add a
             // space.
