@@ -74,10 +74,40 @@ public sealed class StudioController : IDisposable
         Send(toast);
     }
 
+    /// <summary>The page's account commands, and the report that needs no sign-in.</summary>
+    private static readonly HashSet<string> OpenCommands = new() { "start_trial", "firebase_login", "firebase_register", "firebase_logout", "submit_error_report" };
+
+    private bool Authorized => AccessControl.IsAuthorized(AccessControl.LoadSession(), clock(), out _);
+
     private string? Dispatch(StudioWebMessage message)
     {
+        if (!OpenCommands.Contains(message.cmd) && !Authorized)
+            return "🔒 Devam etmek için lütfen hesabınızla giriş yapın veya deneme sürümünü başlatın.";
         switch (message.cmd)
         {
+            case "start_trial":
+                var trial = AccessControl.StartTrial(message.email ?? "", message.kvkkConsent, message.commercialConsent, clock());
+                Replan();
+                return "🎁 7 günlük deneme sürümü başladı (tek seferde en fazla " + trial.maxExports + " pafta / görünüş).";
+            case "firebase_login":
+            case "firebase_register":
+                var signedIn = AccessControl.SignIn(message.email ?? "", message.password ?? "", message.cmd == "firebase_register", clock());
+                Replan();
+                return "✓ Giriş başarılı: " + signedIn.email;
+            case "firebase_logout":
+                AccessControl.SignOut();
+                return "Oturum kapatıldı.";
+            case "submit_error_report":
+                AccessControl.SubmitReport(AccessControl.LoadSession(), message.message ?? "", message.stackTrace ?? "", clock());
+                return "🚀 Bildiriminiz teknik ekibe iletildi. Teşekkürler!";
+            case "cloud_save_profile":
+                if (message.profile != null) SyncProfile(message.profile);
+                profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
+                AccessControl.SaveCloudProfile(ProAccount(), profile, clock());
+                return "☁️ Profil buluta yedeklendi.";
+            case "cloud_load_profile":
+                SyncProfile(AccessControl.LoadCloudProfile(ProAccount()));
+                return "☁️ Profil buluttan yüklendi.";
             case "set_step":
                 step = message.step;
                 return null;
@@ -123,6 +153,13 @@ public sealed class StudioController : IDisposable
             default:
                 return "Bilinmeyen komut: " + message.cmd;
         }
+    }
+
+    /// <summary>Cloud profiles belong to a licensed account, not to a trial.</summary>
+    private FirebaseSessionInfo ProAccount()
+    {
+        var session = AccessControl.LoadSession();
+        return session != null && !session.isTrial ? session : throw new ArgumentException("Bulut profil yedekleme yalnızca Pro Sürümde kullanılabilir.");
     }
 
     /// <summary>Takes the page's profile and selection, and plans again.</summary>
@@ -176,7 +213,7 @@ public sealed class StudioController : IDisposable
     /// </summary>
     public void OnIdle()
     {
-        if (busy || prewarmed || prewarmKey.Length == 0 || clock() - combinationSince < TimeSpan.FromSeconds(5)) return;
+        if (busy || prewarmed || prewarmKey.Length == 0 || clock() - combinationSince < TimeSpan.FromSeconds(5) || !Authorized) return;
         prewarmed = true;
         var sheets = items.Where(i => i.Selected && i.Kind == "Sheet").ToList();
         int ready = sheets.Count(i => host.TryPrewarmSheetPdf(i, profile));
@@ -288,8 +325,27 @@ public sealed class StudioController : IDisposable
         dwgSetups = host.DwgSetups.ToList(),
         dgnSetups = host.DgnSetups.ToList(),
         allFormats = ExportPlanner.Formats.ToList(),
-        profile = profile
+        profile = profile,
+        access = Access()
     };
+
+    /// <summary>The stored licence session as the page reads it.</summary>
+    private StudioAccessDto Access()
+    {
+        var session = AccessControl.LoadSession();
+        var access = new StudioAccessDto { machineCode = AccessControl.MachineCode, plan = "", expiresAt = "" };
+        if (session == null) return access;
+        access.authorized = AccessControl.IsAuthorized(session, clock(), out var days);
+        access.isTrial = session.isTrial;
+        access.maxExports = session.isTrial ? (session.maxExports > 0 ? session.maxExports : 5) : 0;
+        access.daysRemaining = Math.Max(0, days);
+        access.identity = string.IsNullOrEmpty(session.uid) ? session.email : session.uid;
+        access.email = session.email;
+        access.plan = session.plan;
+        access.expiresAt = session.expiresAt;
+        access.projectId = session.projectId;
+        return access;
+    }
 
     public void Dispose()
     {
