@@ -45,6 +45,18 @@ namespace SheetBatch.Tests
         }
 
         [Fact]
+        public void A_trial_caps_the_items_and_refuses_combined_pdf_zip_and_linked_sheets()
+        {
+            AccessControl.StartTrial("mimar@ofis.com.tr", true, true, DateTime.UtcNow);
+            var six = Enumerable.Range(1, 6).Select(i => Item(i, "A-10" + i, "Plan " + i)).ToList();
+            Assert.Contains("en fazla 5", Assert.Throws<ArgumentException>(() => ExportPlanner.Build(six, new ExportProfile())).Message);
+            Assert.Equal(5, ExportPlanner.Build(six.Take(5), new ExportProfile()).Count);
+            Assert.Contains("birleştirme", Assert.Throws<ArgumentException>(() => ExportPlanner.Build(six.Take(2), new ExportProfile { CombinePdf = true })).Message);
+            Assert.Contains("ZIP", Assert.Throws<ArgumentException>(() => ExportPlanner.Build(six.Take(2), new ExportProfile { CreateZipArchive = true })).Message);
+            Assert.Contains("Bağlı", Assert.Throws<ArgumentException>(() => ExportPlanner.Build(new[] { new ExportItem { Id = 900000001, Number = "S-501", IsLinked = true, Selected = true } }, new ExportProfile())).Message);
+        }
+
+        [Fact]
         public void Profiles_round_trip_through_a_file_and_older_blank_fields_get_defaults()
         {
             var path = Path.Combine(NewFolder(), "profil.json");

@@ -74,12 +74,16 @@ namespace SheetBatch.Tests
         public readonly TestShell Shell = new TestShell();
         public DateTime Now = new DateTime(2026, 12, 13, 9, 0, 0, DateTimeKind.Utc);
 
-        public Studio()
+        public Studio(bool startTrial = true)
         {
             Host = new RevitHost(UiDoc);
             Host.UpdateUidoc(UiDoc);
             Controller = new StudioController(Host, () => Now) { Shell = Shell };
+            if (startTrial) StartTrial();
         }
+
+        /// <summary>Every studio test begins behind the licence check, in this machine's trial.</summary>
+        public string StartTrial() => Send(new { cmd = "start_trial", email = "mimar@ofis.com.tr", kvkkConsent = true, commercialConsent = true });
 
         public StudioStateDto State => Controller.State();
 
