@@ -279,10 +279,39 @@ public sealed class StudioController : IDisposable
             : failed > 0
                 ? "⚠️ " + done + " / " + plan.Count + " iş tamamlandı, " + failed + " iş başarısız (" + firstFailure!.Name + ": " + firstFailure.Detail + ")."
                 : "✓ " + done + " iş tamamlandı → " + profile.OutputFolder;
+        statusText += WriteDelivery(plan);
         canOpenFolder = done > 0;
         prewarmStatus = "";
         progressCurrent = progressTotal = 0;
         return statusText;
+    }
+
+    /// <summary>
+    /// After an export: the transmittal (.xlsx + .html) when GenerateTransmittal, and one ZIP of the
+    /// produced files and the transmittal when CreateZipArchive and the export was not stopped.
+    /// </summary>
+    private string WriteDelivery(IReadOnlyList<ExportJob> plan)
+    {
+        if (results.Count == 0) return "";
+        var now = DateTime.Now;
+        var written = new List<string>();
+        var notes = "";
+        try
+        {
+            if (profile.GenerateTransmittal)
+            {
+                written.AddRange(Reports.WriteTransmittal(profile.OutputFolder, host.ModelName, now, plan, results));
+                notes += " • Teslim tutanağı: " + string.Join(", ", written.Select(Path.GetFileName));
+            }
+            if (profile.CreateZipArchive && !cancelRequested)
+            {
+                var zip = Path.Combine(profile.OutputFolder, Naming.Safe(host.ModelName + " Teslim Paketi " + now.ToString("yyyy-MM-dd HHmmss")) + ".zip");
+                Reports.WriteZip(zip, profile.OutputFolder, results.SelectMany(r => r.Files).Concat(written));
+                notes += " • ZIP: " + Path.GetFileName(zip);
+            }
+        }
+        catch (Exception ex) { notes += " • ⚠️ Teslim dosyaları yazılamadı: " + ex.Message; }
+        return notes;
     }
 
     private void Progress(int current, int total, string text)

@@ -75,7 +75,7 @@ namespace SheetBatch.Tests
             using var studio = new Studio();
             var output = NewFolder();
             var toast = studio.Send(new { cmd = "run_export", profile = new ExportProfile { Formats = new() { "PDF", "DWG" }, OutputFolder = output, SelectedIds = studio.Ids("A-101", "S-101") } });
-            Assert.Equal("✓ 4 iş tamamlandı → " + output, toast);
+            Assert.StartsWith("✓ 4 iş tamamlandı → " + output + " • Teslim tutanağı: ", toast);
             Assert.True(File.Exists(Path.Combine(output, "PDF", "A-101 - Zemin Kat Planı.pdf")));
             Assert.True(File.Exists(Path.Combine(output, "DWG", "S-101 - Temel Kalıp Planı.dwg")));
             Assert.Empty(Directory.GetFiles(output, "*.pcp", SearchOption.AllDirectories));
@@ -105,8 +105,9 @@ namespace SheetBatch.Tests
 
             profile.OutputFolder = NewFolder();
             studio.Shell.Pump = () => studio.Send(new { cmd = "cancel_export" });
-            Assert.Equal("⏹ Dışa aktarma durduruldu: 1 / 4 iş tamamlandı.", studio.Send(new { cmd = "run_export", profile }));
-            Assert.Single(Directory.GetFiles(profile.OutputFolder, "*", SearchOption.AllDirectories));
+            Assert.StartsWith("⏹ Dışa aktarma durduruldu: 1 / 4 iş tamamlandı.", studio.Send(new { cmd = "run_export", profile }));
+            Assert.Equal(new[] { "PDF" }, Directory.GetDirectories(profile.OutputFolder).Select(Path.GetFileName));
+            Assert.Single(Directory.GetFiles(Path.Combine(profile.OutputFolder, "PDF")));
             Assert.False(studio.State.busy);
         }
 
