@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using SheetBatch.Core;
 
 namespace SheetBatch.UI;
@@ -40,6 +42,8 @@ public sealed class StudioController : IDisposable
     private bool busy, cancelRequested, canOpenFolder, prewarmed;
     private string planSummary = "", statusText = "", prewarmStatus = "", parameter = "—", prewarmKey = "";
     private DateTime combinationSince;
+    private AssistantSession? assistant;
+    private AssistantPipeServer? pipe;
 
     public StudioController(IExportHost host, Func<DateTime>? clock = null)
     {
@@ -147,12 +151,98 @@ public sealed class StudioController : IDisposable
                     return "📁 Çıktı klasörü bulunamadı. Önce bir klasör seçin.";
                 Shell?.OpenFolder(profile.OutputFolder);
                 return null;
+            case "assistant":
+                return ToggleAssistant();
             case "toggle_classic_wpf":
                 ClassicViewRequested?.Invoke();
                 return null;
             default:
                 return "Bilinmeyen komut: " + message.cmd;
         }
+    }
+
+    /// <summary>
+    /// Switches the local assistant connection on (a session over the host, served on a named pipe)
+    /// or off. A pipe that can't start leaves the session for a second press to close.
+    /// </summary>
+    private string ToggleAssistant()
+    {
+        if (assistant != null)
+        {
+            CloseAssistant();
+            return "Asistan bağlantısı kapatıldı.";
+        }
+        assistant = new AssistantSession(host) { ReviewRequested = plan => Shell?.Post(() => ReviewPlan(plan)) };
+        pipe = new AssistantPipeServer(HandleAssistantRequest);
+        pipe.ConnectionFailed += reason => Shell?.Post(() => { CloseAssistant(); Send("⚠️ " + reason); });
+        try { pipe.Start(); }
+        catch (Exception ex)
+        {
+            pipe.Dispose();
+            pipe = null;
+            return "⚠️ Asistan için yerel bağlantı açılamadı: " + ex.Message;
+        }
+        return "🤖 Yerel asistan bağlantısı açık. Asistanın planları yalnızca sizin onayınızla uygulanır; dışa aktarma sizin adımınızdır.";
+    }
+
+    private void CloseAssistant()
+    {
+        pipe?.Dispose();
+        pipe = null;
+        assistant?.Clear();
+        assistant = null;
+    }
+
+    /// <summary>The pipe's handler: each request runs on the UI thread, in Revit's API context.</summary>
+    public Task<AssistantResult> HandleAssistantRequest(AssistantRequest request, CancellationToken token)
+    {
+        var done = new TaskCompletionSource<AssistantResult>();
+        token.Register(() => done.TrySetCanceled());
+        void Run()
+        {
+            try
+            {
+                if (assistant == null) throw new InvalidOperationException("CONNECTION_CLOSED");
+                if (busy) throw new InvalidOperationException("EXPORT_IN_PROGRESS");
+                done.TrySetResult(assistant.Execute(request.command, request.args));
+            }
+            catch (Exception ex) { done.TrySetException(ex); }
+        }
+        Shell?.Post(Run);
+        return done.Task;
+    }
+
+    /// <summary>
+    /// A staged plan, shown for review once the handler has returned: applying it sets the naming,
+    /// formats, combined PDF and selection; nothing is exported.
+    /// </summary>
+    private void ReviewPlan(AssistantPlan plan)
+    {
+        if (assistant == null) return;
+        string toast;
+        try
+        {
+            var text = "Asistan " + plan.Jobs.Count + " işlik bir dışa aktarma planı öneriyor:" + Environment.NewLine
+                + string.Join(Environment.NewLine, plan.Jobs.Take(20).Select(j => "• " + j.format + " — " + j.name + " (" + j.source + ")"))
+                + (plan.Jobs.Count > 20 ? Environment.NewLine + "…" : "") + Environment.NewLine + Environment.NewLine
+                + "Seçim ve adlandırma bu plana göre ayarlansın mı? Hiçbir dosya dışa aktarılmaz.";
+            bool apply = Shell?.Ask("Asistan planını incele", text) == true;
+            assistant.Review(plan.Id, apply);
+            if (apply)
+            {
+                profile.Template = plan.Profile.Template;
+                profile.Formats = plan.Profile.Formats.ToList();
+                profile.CombinePdf = plan.Profile.CombinePdf;
+                profile.CombinedName = plan.Profile.CombinedName;
+                foreach (var item in items) item.Selected = plan.SelectedKeys.Contains(AssistantJson.Key(item.SelectionIdentity));
+                profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
+                Replan();
+                toast = "🤖 Asistan planı uygulandı: seçim ve adlandırma ayarlandı. Hiçbir dosya dışa aktarılmadı; dışa aktarmak için Dışa Aktar'a basın.";
+            }
+            else toast = "Asistan planı reddedildi; hiçbir şey değişmedi.";
+        }
+        catch (Exception ex) { toast = "⚠️ " + ex.Message; }
+        Send(toast);
     }
 
     /// <summary>Cloud profiles belong to a licensed account, not to a trial.</summary>
@@ -376,7 +466,6 @@ public sealed class StudioController : IDisposable
         return access;
     }
 
-    public void Dispose()
-    {
-    }
+    /// <summary>Called when the window closes: the assistant connection goes with it.</summary>
+    public void Dispose() => CloseAssistant();
 }
