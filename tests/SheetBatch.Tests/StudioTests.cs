@@ -133,6 +133,21 @@ namespace SheetBatch.Tests
         }
 
         [Fact]
+        public void The_page_toggle_asks_for_the_classic_view_whose_export_runs_on_the_current_selection()
+        {
+            using var studio = new Studio();
+            int asked = 0;
+            studio.Controller.ClassicViewRequested += () => asked++;
+            studio.Send(new { cmd = "toggle_classic_wpf" });
+            Assert.Equal(1, asked);
+
+            var output = NewFolder();
+            studio.Send(new { cmd = "sync_profile", profile = new ExportProfile { Formats = new() { "DXF" }, OutputFolder = output, SelectedIds = studio.Ids("S-101") } });
+            Assert.StartsWith("✓ 1 iş tamamlandı", studio.Send(new { cmd = "run_export" }));
+            Assert.True(File.Exists(Path.Combine(output, "DXF", "S-101 - Temel Kalıp Planı.dxf")));
+        }
+
+        [Fact]
         public void Profiles_save_and_load_through_dialogs_with_their_selection_and_the_folder_is_browsed()
         {
             using var studio = new Studio();
