@@ -20,6 +20,8 @@ namespace SheetBatch.Revit
             var uiDoc = commandData.Application.ActiveUIDocument;
             try
             {
+                // A family document has no project information to build the first host from.
+                if (host == null && uiDoc.Document.IsFamilyDocument) throw new InvalidOperationException("Bir Revit projesi açın.");
                 host ??= new RevitHost(uiDoc);
                 host.UpdateUidoc(uiDoc);
             }
