@@ -70,7 +70,7 @@ public sealed class StudioController : IDisposable
         var message = ZalvovioStudioHtml.DeserializeMessage(raw);
         if (message == null) return;
         if (message.cmd == "cancel_export") { cancelRequested = busy; return; }
-        // Page messages that arrive while an export pumps the UI thread wait for its end.
+        // Other page messages that arrive while an export pumps the UI thread are dropped.
         if (busy) return;
         string? toast;
         try { toast = Dispatch(message); }
@@ -253,7 +253,7 @@ public sealed class StudioController : IDisposable
     }
 
     /// <summary>Takes the page's profile and selection, and plans again.</summary>
-    public void SyncProfile(ExportProfile? page)
+    private void SyncProfile(ExportProfile? page)
     {
         if (page != null)
         {
@@ -333,7 +333,7 @@ public sealed class StudioController : IDisposable
     /// Exports the plan job by job into the output folder and each job's subfolder; a failed job is
     /// recorded and the rest go on, and cancel_export stops before the next job.
     /// </summary>
-    public string RunExport(ExportProfile? page)
+    private string RunExport(ExportProfile? page)
     {
         SyncProfile(page);
         if (string.IsNullOrWhiteSpace(profile.OutputFolder)) return "📁 Dışa aktarmadan önce bir çıktı klasörü seçin.";
