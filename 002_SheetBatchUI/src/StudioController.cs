@@ -106,7 +106,6 @@ public sealed class StudioController : IDisposable
                 return "🚀 Bildiriminiz teknik ekibe iletildi. Teşekkürler!";
             case "cloud_save_profile":
                 if (message.profile != null) SyncProfile(message.profile);
-                profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
                 AccessControl.SaveCloudProfile(ProAccount(), profile, clock());
                 return "☁️ Profil buluta yedeklendi.";
             case "cloud_load_profile":
@@ -134,7 +133,6 @@ public sealed class StudioController : IDisposable
             case "save_profile":
                 var savePath = Shell?.PickSaveFile("Profili Kaydet", "Press Profili.json");
                 if (savePath == null) return null;
-                profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
                 ProfileStore.Save(savePath, profile);
                 return "💾 Profil kaydedildi: " + savePath;
             case "load_profile":
@@ -235,7 +233,6 @@ public sealed class StudioController : IDisposable
                 profile.CombinePdf = plan.Profile.CombinePdf;
                 profile.CombinedName = plan.Profile.CombinedName;
                 foreach (var item in items) item.Selected = plan.SelectedKeys.Contains(AssistantJson.Key(item.SelectionIdentity));
-                profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
                 Replan();
                 toast = "🤖 Asistan planı uygulandı: seçim ve adlandırma ayarlandı. Hiçbir dosya dışa aktarılmadı; dışa aktarmak için Dışa Aktar'a basın.";
             }
@@ -266,9 +263,13 @@ public sealed class StudioController : IDisposable
         Replan();
     }
 
-    /// <summary>File-name previews, the planned jobs and the smart prewarm's combination.</summary>
+    /// <summary>
+    /// Every change of selection or profile ends here: the profile's SelectedIds, file-name previews,
+    /// the planned jobs and the smart prewarm's combination.
+    /// </summary>
     private void Replan()
     {
+        profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
         try
         {
             foreach (var token in Naming.ExtractCustomTokens(profile.Template).Distinct(StringComparer.OrdinalIgnoreCase))
@@ -316,7 +317,6 @@ public sealed class StudioController : IDisposable
         var selected = new HashSet<string>(items.Where(i => i.Selected).Select(i => i.SelectionIdentity));
         items = host.ReadItems().ToList();
         foreach (var item in items) item.Selected = selected.Contains(item.SelectionIdentity);
-        profile.SelectedIds = items.Where(i => i.Selected).Select(i => i.Id).ToList();
         if (parameter != "—") SelectParameter(parameter);
         Replan();
     }
@@ -337,7 +337,9 @@ public sealed class StudioController : IDisposable
     {
         SyncProfile(page);
         if (string.IsNullOrWhiteSpace(profile.OutputFolder)) return "📁 Dışa aktarmadan önce bir çıktı klasörü seçin.";
-        var plan = ExportPlanner.Build(items, profile);
+        // Replan has just built the plan; when it couldn't, planSummary holds the reason.
+        var plan = jobs;
+        if (plan.Count == 0) return planSummary;
         busy = true;
         cancelRequested = false;
         results = new List<ExportResult>();
