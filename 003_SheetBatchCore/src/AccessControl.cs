@@ -38,9 +38,7 @@ namespace SheetBatch.Core
         {
             try
             {
-                if (!File.Exists(SessionPath)) return null;
-                using (var stream = File.OpenRead(SessionPath))
-                    return new DataContractJsonSerializer(typeof(FirebaseSessionInfo)).ReadObject(stream) as FirebaseSessionInfo;
+                return File.Exists(SessionPath) ? AssistantJson.Deserialize<FirebaseSessionInfo>(File.ReadAllText(SessionPath)) : null;
             }
             catch { return null; }
         }
