@@ -337,10 +337,12 @@ namespace SheetBatch.UI
             {
                 string message = string.Empty;
                 // TryGetWebMessageAsString is tried first and raw JSON is used only when that
-                // gives nothing, so string messages reach listeners without JSON quotes.
+                // gives nothing or throws for a message that is not a string, so string messages
+                // reach listeners without JSON quotes.
                 MethodInfo jsonMethod = args.GetType().GetMethod("TryGetWebMessageAsString", Type.EmptyTypes);
                 if (jsonMethod != null)
-                    message = jsonMethod.Invoke(args, null)?.ToString() ?? string.Empty;
+                    try { message = jsonMethod.Invoke(args, null)?.ToString() ?? string.Empty; }
+                    catch (TargetInvocationException) { }
 
                 if (string.IsNullOrWhiteSpace(message))
                     message = args.GetType().GetProperty("WebMessageAsJson")?.GetValue(args)?.ToString() ?? string.Empty;
