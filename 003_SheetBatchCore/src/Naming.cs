@@ -55,9 +55,9 @@ namespace SheetBatch.Core
                     _ => item.Parameters.TryGetValue(tok, out var customValue) ? customValue : throw new ArgumentException("Bilinmeyen adlandırma alanı: {" + tok + "}")
                 };
             });
-            // Nested or unmatched braces are not replaced by the regex, so any brace left over
-            // means a malformed template.
-            if (result.Contains("{") || result.Contains("}")) throw new ArgumentException("Dosya adı kuralında eşleşmeyen süslü parantez var.");
+            // Nested or unmatched braces are not matched by the regex, so any brace left in the
+            // template once its tokens are removed means a malformed template; braces in values stay.
+            if (Regex.Replace(tpl, @"\{([^{}]+)\}", string.Empty).IndexOfAny(new[] { '{', '}' }) >= 0) throw new ArgumentException("Dosya adı kuralında eşleşmeyen süslü parantez var.");
             // Prefix and suffix are added before Safe, so they are cleaned and count toward the
             // 100-character limit too.
             return Safe(profile.Prefix + result + profile.Suffix);
