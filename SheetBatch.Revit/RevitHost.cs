@@ -176,10 +176,10 @@ namespace SheetBatch.Revit
             availableParameters = null;   // force refresh so new project params appear
             RefreshMetadataSnapshot();
             var openIds = new HashSet<long>(uiDoc.GetOpenUIViews().Select(v => ElementIdCompat.GetValue(v.ViewId)));
-            var sheets = new FilteredElementCollector(Doc).OfClass(typeof(ViewSheetSet)).WhereElementIsNotElementType().Cast<Element>().ToList();
+            var sheetSets = new FilteredElementCollector(Doc).OfClass(typeof(ViewSheetSet)).WhereElementIsNotElementType().Cast<ViewSheetSet>().ToList();
             var sets = new Dictionary<long, List<string>>();
             // One view can belong to several sheet sets, so each id maps to a list of set names.
-            foreach (var raw in sheets) { var set = (ViewSheetSet)raw; foreach (View view in set.Views) { long id = ElementIdCompat.GetValue(view.Id); if (!sets.TryGetValue(id, out var names)) sets[id] = names = []; names.Add(set.Name); } }
+            foreach (var set in sheetSets) { foreach (View view in set.Views) { long id = ElementIdCompat.GetValue(view.Id); if (!sets.TryGetValue(id, out var names)) sets[id] = names = []; names.Add(set.Name); } }
             var dimensions = new Dictionary<long, (double Width, double Height, string Size)>();
             foreach (Element titleBlock in new FilteredElementCollector(Doc).OfCategory(TitleBlockCategory).WhereElementIsNotElementType())
             {
@@ -207,8 +207,7 @@ namespace SheetBatch.Revit
                 if (view.IsTemplate || !IsPrintableViewType(view.ViewType)) continue;
                 if (view is ViewSheet printSheet)
                 {
-                    if (!printSheet.IsPlaceholder) { /* valid */ }
-                    else continue;
+                    if (printSheet.IsPlaceholder) continue;
                 }
                 else if (!view.CanBePrinted) continue;
                 long id = ElementIdCompat.GetValue(view.Id);
@@ -254,9 +253,9 @@ namespace SheetBatch.Revit
             {
                 var links = new FilteredElementCollector(Doc).OfClass(typeof(RevitLinkInstance)).WhereElementIsNotElementType().Cast<RevitLinkInstance>().ToList();
                 var visited = new HashSet<Document>();
-                foreach (var dataObj in links)
+                foreach (var link in links)
                 {
-                    var linkDoc = dataObj.GetLinkDocument();
+                    var linkDoc = link.GetLinkDocument();
                     if (linkDoc == null || !visited.Add(linkDoc)) continue;
                     // A link loaded several times is read only once, because visited holds each
                     // link document.
@@ -476,7 +475,7 @@ namespace SheetBatch.Revit
             if (profile.AutoDetectPaperSize && singleItem != null && effectiveOrientation == "Auto")
                 effectiveOrientation = singleItem.DetectOrientationToken();
             bool compactQuality = string.Equals(profile.PdfQuality, "Compact", StringComparison.OrdinalIgnoreCase);
-            bool hasRaster = HasHeavyRasterViewports(targetDoc ?? Doc, singleItem, out bool isTooHeavyForIdlePrewarm);
+            bool hasRaster = HasHeavyRasterViewports(targetDoc ?? Doc, singleItem, out _);
             // Compact quality gives Low for raster-heavy sheets and Medium otherwise; other
             // quality settings give Medium and High.
             var rasterQuality = compactQuality ? (hasRaster ? RasterQualityType.Low : RasterQualityType.Medium) : (hasRaster ? RasterQualityType.Medium : RasterQualityType.High);
@@ -495,9 +494,8 @@ namespace SheetBatch.Revit
                 HideCropBoundaries = true, HideScopeBoxes = true, HideReferencePlane = true
             };
             if (options.ZoomType == ZoomType.Zoom) options.ZoomPercentage = 100;
-            bool backgroundMode = false;
             // Called through reflection so it is a no-op when the API has no such method.
-            typeof(PDFExportOptions).GetMethod("SetExportInBackground", new Type[] { typeof(bool) })?.Invoke(options, new object[] { backgroundMode });
+            typeof(PDFExportOptions).GetMethod("SetExportInBackground", new Type[] { typeof(bool) })?.Invoke(options, new object[] { false });
             return options;
         }
 
@@ -841,20 +839,20 @@ namespace SheetBatch.Revit
             // For example, TIFF maps to ".tif", JPEG to ".jpg" and DWG to ".dwg".
             string extension = job.Format switch { "JPEG" => ".jpg", "TIFF" => ".tif", "TARGA" => ".tga", _ => "." + job.Format.ToLowerInvariant() };
             string expected = System.IO.Path.Combine(directory, job.Name + extension);
-            string[] produced2;
+            string[] outputFiles;
             if (System.IO.File.Exists(expected) && new System.IO.FileInfo(expected).Length > 0)
-                produced2 = [expected];
+                outputFiles = [expected];
             else
             {
                 // When the exact file is missing or empty, any non-empty file that starts with the
                 // job name and has the right extension counts as output.
-                produced2 = System.IO.Directory.GetFiles(directory, job.Name + "*", System.IO.SearchOption.TopDirectoryOnly)
+                outputFiles = System.IO.Directory.GetFiles(directory, job.Name + "*", System.IO.SearchOption.TopDirectoryOnly)
                     .Where(f => System.IO.Path.GetExtension(f).Equals(extension, StringComparison.OrdinalIgnoreCase) && new System.IO.FileInfo(f).Length > 0)
                     .ToArray();
                 // Success needs both a true result from the exporter and at least one such file.
-                ok = ok && produced2.Length > 0;
+                ok = ok && outputFiles.Length > 0;
             }
-            return new ExportResult(job.Source, job.Format, job.Name, ok, ok ? message : "Revit başarılı sonuç veya beklenen çıktı dosyasını üretmedi.", produced2, time.Elapsed.TotalSeconds);
+            return new ExportResult(job.Source, job.Format, job.Name, ok, ok ? message : "Revit başarılı sonuç veya beklenen çıktı dosyasını üretmedi.", outputFiles, time.Elapsed.TotalSeconds);
         }
     }
 }
