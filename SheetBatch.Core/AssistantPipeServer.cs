@@ -129,8 +129,7 @@ namespace SheetBatch.Core
                                         // code is in publicErrors; anything else becomes
                                         // REQUEST_FAILED.
                                         string code = ex.Message.Split(':')[0];
-                                        string publicCode = code;
-                                        if ((ex is ArgumentException || ex is InvalidOperationException) && publicErrors.Contains(code)) publicCode = code; else publicCode = "REQUEST_FAILED";
+                                        string publicCode = (ex is ArgumentException || ex is InvalidOperationException) && publicErrors.Contains(code) ? code : "REQUEST_FAILED";
                                         response = new AssistantResponse { id = id, error = publicCode };
                                     }
                                     string body = AssistantJson.Serialize(response);
@@ -186,16 +185,16 @@ namespace SheetBatch.Core
         {
             using (var bytes = new MemoryStream())
             {
-                var one = new byte[4096];
+                var buffer = new byte[4096];
                 while (true)
                 {
-                    int n = await stream.ReadAsync(one, 0, one.Length, token).ConfigureAwait(false);
+                    int n = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false);
                     if (n == 0) throw new IOException("INCOMPLETE_REQUEST");
                     // Only the first newline within the n bytes read counts; the buffer beyond n
                     // may hold stale data from an earlier read.
-                    int newline = Array.IndexOf(one, (byte)10, 0, n); int count = newline < 0 ? n : newline;
+                    int newline = Array.IndexOf(buffer, (byte)10, 0, n); int count = newline < 0 ? n : newline;
                     if (bytes.Length + count > 65536) throw new ArgumentException("REQUEST_TOO_LARGE");
-                    bytes.Write(one, 0, count);
+                    bytes.Write(buffer, 0, count);
                     if (newline >= 0)
                     {
                         if (newline != n - 1) throw new ArgumentException("MULTIPLE_REQUESTS_NOT_ALLOWED");

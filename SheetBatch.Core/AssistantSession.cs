@@ -101,7 +101,7 @@ namespace SheetBatch.Core
                     // output; formats must be distinct and known.
                     if (args.itemKeys is null || args.itemKeys.Count is < 1 or > 100
                         || args.itemKeys.Any(k => k is null || !Regex.IsMatch(k, "^[a-f0-9]{64}$")) || args.itemKeys.Distinct().Count() != args.itemKeys.Count
-                        || args.formats is null || args.formats.Count is < 1 or > 14
+                        || args.formats is null || args.formats.Count < 1 || args.formats.Count > ExportPlanner.Formats.Length
                         || args.formats.Any(f => !ExportPlanner.Formats.Contains(f)) || args.formats.Distinct().Count() != args.formats.Count)
                         throw new ArgumentException("INVALID_SELECTION_OR_FORMATS");
                     if (string.IsNullOrWhiteSpace(args.template) || args.template.Length > 200

@@ -157,12 +157,12 @@ namespace SheetBatch.Core
                 foreach (var f in inputPdfs) args.Add(f);
 
                 // Boşluk içeren argümanları tırnakla ve satır başına bir argüman olarak rsp dosyasına yaz
-                var cleanBoundaries = args.Select(a =>
+                var quotedArgs = args.Select(a =>
                     (a.Contains(' ') || a.Contains('\t')) ? "\"" + a.Replace("\"", "\\\"") + "\"" : a
                 );
                 // UTF8Encoding(false) writes no byte order mark, so the first line of the response
                 // file is read as a clean option.
-                File.WriteAllLines(rspPath, cleanBoundaries, new UTF8Encoding(false));
+                File.WriteAllLines(rspPath, quotedArgs, new UTF8Encoding(false));
 
                 // The @ path is quoted because the output folder may contain spaces.
                 var psi = new ProcessStartInfo(gs, "\"@" + rspPath + "\"") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
