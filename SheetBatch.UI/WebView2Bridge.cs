@@ -339,9 +339,9 @@ namespace SheetBatch.UI
                 // TryGetWebMessageAsString is tried first and raw JSON is used only when that
                 // gives nothing or throws for a message that is not a string, so string messages
                 // reach listeners without JSON quotes.
-                MethodInfo jsonMethod = args.GetType().GetMethod("TryGetWebMessageAsString", Type.EmptyTypes);
-                if (jsonMethod != null)
-                    try { message = jsonMethod.Invoke(args, null)?.ToString() ?? string.Empty; }
+                MethodInfo stringMethod = args.GetType().GetMethod("TryGetWebMessageAsString", Type.EmptyTypes);
+                if (stringMethod != null)
+                    try { message = stringMethod.Invoke(args, null)?.ToString() ?? string.Empty; }
                     catch (TargetInvocationException) { }
 
                 if (string.IsNullOrWhiteSpace(message))
@@ -482,7 +482,7 @@ namespace SheetBatch.UI
                 }
             }
 
-            reason = $"Microsoft.Web.WebView2 bileşenleri bulunamadı; klasik WPF görünümü kullanılıyor.";
+            reason = "Microsoft.Web.WebView2 bileşenleri bulunamadı; klasik WPF görünümü kullanılıyor.";
             return false;
         }
 

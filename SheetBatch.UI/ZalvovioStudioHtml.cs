@@ -13,7 +13,7 @@ public static class ZalvovioStudioHtml
 {
     public static string SerializeJson<T>(T value)
     {
-        var json = JsonSerializer.Serialize(value, (JsonSerializerOptions?)null);
+        var json = JsonSerializer.Serialize(value);
         return EscapeScriptJson(json);
     }
 
@@ -35,7 +35,7 @@ public static class ZalvovioStudioHtml
 
         try
         {
-            return JsonSerializer.Deserialize<StudioWebMessage>(raw, (JsonSerializerOptions?)null);
+            return JsonSerializer.Deserialize<StudioWebMessage>(raw);
         }
         catch
         {
