@@ -80,15 +80,15 @@ namespace SheetBatch.Core
             {
                 // Long and short sides are compared, so a landscape 841 x 594 sheet and a portrait
                 // 594 x 841 sheet both match A1.
-                double l = Math.Max(WidthMm, HeightMm);
-                double s = Math.Min(WidthMm, HeightMm);
+                double longSide = Math.Max(WidthMm, HeightMm);
+                double shortSide = Math.Min(WidthMm, HeightMm);
                 // Tolerances shrink with paper size, from 35 mm for A0 to 20 mm for A3 and A4; a
                 // 1200 x 830 sheet is still A0.
-                if (Math.Abs(l - 1189) <= 35 && Math.Abs(s - 841) <= 35) return "ISO_A0";
-                if (Math.Abs(l - 841) <= 30 && Math.Abs(s - 594) <= 30) return "ISO_A1";
-                if (Math.Abs(l - 594) <= 25 && Math.Abs(s - 420) <= 25) return "ISO_A2";
-                if (Math.Abs(l - 420) <= 20 && Math.Abs(s - 297) <= 20) return "ISO_A3";
-                if (Math.Abs(l - 297) <= 20 && Math.Abs(s - 210) <= 20) return "ISO_A4";
+                if (Math.Abs(longSide - 1189) <= 35 && Math.Abs(shortSide - 841) <= 35) return "ISO_A0";
+                if (Math.Abs(longSide - 841) <= 30 && Math.Abs(shortSide - 594) <= 30) return "ISO_A1";
+                if (Math.Abs(longSide - 594) <= 25 && Math.Abs(shortSide - 420) <= 25) return "ISO_A2";
+                if (Math.Abs(longSide - 420) <= 20 && Math.Abs(shortSide - 297) <= 20) return "ISO_A3";
+                if (Math.Abs(longSide - 297) <= 20 && Math.Abs(shortSide - 210) <= 20) return "ISO_A4";
             }
             // Larger sizes are tested first, so text containing both "A1" and "A3" gives ISO_A1;
             // any "A0" substring matches, even inside longer text.
